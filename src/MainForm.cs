@@ -106,7 +106,7 @@ internal sealed class MainForm : Form
             Text = "SIGN IN & PLAY", BackColor = Leather, ForeColor = GoldBright,
             FlatStyle = FlatStyle.Flat,
             Font = new Font("Georgia", 14f, FontStyle.Bold),
-            Size = new Size(260, 48), Cursor = Cursors.Hand,
+            Size = new Size(260, 48), Cursor = Cursors.Hand, UseMnemonic = false,
         };
         _play.FlatAppearance.BorderColor = Gold;
         _play.FlatAppearance.BorderSize = 2;
@@ -180,10 +180,12 @@ internal sealed class MainForm : Form
         foreach (var control in new Control[] { _emailLabel, _email, _userLabel, _username,
                                                 _passLabel, _password, _confirmLabel, _confirm })
         {
-            if (!control.Visible) continue;
+            // The mode's hidden rows take no space, so in sign-in mode the email and confirm rows
+            // collapse and the button moves up. The mode decides, not Visible: that reads false
+            // for every control until the form itself is shown.
+            if (!_creating && (control == _emailLabel || control == _email ||
+                               control == _confirmLabel || control == _confirm)) continue;
             control.Left = x; control.Top = y;
-            // Hidden controls take no space, so in sign-in mode the email and confirm rows
-            // collapse and the button moves up.
             y += control is TextBox ? 34 : 20;
         }
         _play.Left = (body.Width - _play.Width) / 2;
