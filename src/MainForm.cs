@@ -128,7 +128,7 @@ internal sealed class MainForm : Form
 
         var footer = new Label
         {
-            Text = "Two accounts per person  ·  play.freeshard.example:4593",
+            Text = $"Two accounts per person  ·  {Shard.Host}:{Shard.Port}",
             ForeColor = Color.FromArgb(140, 120, 90),
             Font = new Font("Georgia", 8.5f),
             AutoSize = false, TextAlign = ContentAlignment.MiddleCenter,
@@ -238,7 +238,7 @@ internal sealed class MainForm : Form
         {
             if (_creating)
             {
-                var made = await PostApiAsync("https://freeshard.example/api/account.php", new
+                var made = await PostApiAsync(Shard.AccountApi, new
                 {
                     action = "create", username, password, email,
                 });
@@ -265,16 +265,16 @@ internal sealed class MainForm : Form
             SaveConfig(_config);
             _status.Text = "Opening the gates…";
 
-            string host = string.IsNullOrWhiteSpace(login.Host) ? "play.freeshard.example" : login.Host;
-            // A port of 0, which is also the value when the field is absent, falls back to 4593.
-            string port = login.Port > 0 ? login.Port.ToString() : "4593";
+            string host = string.IsNullOrWhiteSpace(login.Host) ? Shard.Host : login.Host;
+            // A port of 0, which is also the value when the field is absent, falls back to Shard.Port.
+            string port = login.Port > 0 ? login.Port.ToString() : Shard.Port;
             if (TryLaunch(username, login.Token, host, port, out var cuo, out var error))
             {
                 Hide();
                 ShowInTaskbar = false;
-                // A missing or non-positive lifetime falls back to 300 seconds. WatchLoginThenExit
+                // A missing or non-positive lifetime falls back to Shard.TokenSeconds. WatchLoginThenExit
                 // applies the same floor again.
-                int lifetime = login.ExpiresIn > 0 ? login.ExpiresIn : 300;
+                int lifetime = login.ExpiresIn > 0 ? login.ExpiresIn : Shard.TokenSeconds;
                 // This is not awaited. PlayAsync returns while the loop keeps polling every 5
                 // seconds on the UI context, and the loop alone ends the process.
                 WatchLoginThenExit(cuo!, login.Token, lifetime);
@@ -290,13 +290,13 @@ internal sealed class MainForm : Form
     /// One request, then one follow-up when the first brings no token.
     static async Task<ApiReply?> RequestTokenAsync(string username, string password, bool retry)
     {
-        var resp = await PostApiAsync("https://freeshard.example/api/launcher-login",
+        var resp = await PostApiAsync(Shard.LauncherLoginApi,
                                       new { username, password });
         // A retry is made only when the first reply lacks Ok or a non-blank token. The second
         // reply is returned as is, even if it also failed.
         if (resp is not null && resp.Ok && !string.IsNullOrWhiteSpace(resp.Token)) return resp;
         if (!retry) return resp;
-        return await PostApiAsync("https://freeshard.example/api/launcher-login",
+        return await PostApiAsync(Shard.LauncherLoginApi,
                                   new { username, password });
     }
 
@@ -382,8 +382,8 @@ internal sealed class MainForm : Form
 
         string[] args =
         {
-            "-ip", host, "-port", port, "-encryption", "0",
-            "-clientversion", "7.0.20.0", "-uopath", uo,
+            "-ip", host, "-port", port, "-encryption", Shard.Encryption,
+            "-clientversion", Shard.ClientVersion, "-uopath", uo,
             "-username", username, "-password", token, "-password_enc", passwordEnc,
             "-autologin", "true", "-saveaccount", "false", "-skiploginscreen", "-reconnect", "false",
         };
@@ -418,7 +418,7 @@ internal sealed class MainForm : Form
     {
         _watching = true;
         // The token's lifetime bounds how long an unused session is kept.
-        var deadline = DateTime.UtcNow.AddSeconds(expiresIn > 0 ? expiresIn : 300);
+        var deadline = DateTime.UtcNow.AddSeconds(expiresIn > 0 ? expiresIn : Shard.TokenSeconds);
         bool seenOnline = false;
         int corroboration = 0;
 
@@ -484,7 +484,7 @@ internal sealed class MainForm : Form
     {
         try
         {
-            return await PostApiAsync("https://freeshard.example/api/token-status", new { token });
+            return await PostApiAsync(Shard.TokenStatusApi, new { token });
         }
         catch { return null; }
     }
@@ -617,9 +617,9 @@ internal sealed class MainForm : Form
     static void WriteClassicUoSession(string username, string encryptedPassword,
                                       string host, string port, string uoPath)
     {
-        // If the port string fails to parse, the settings files receive 4593, even though the same
+        // If the port string fails to parse, the settings files receive Shard.Port, even though the same
         // string is still passed on the command line.
-        if (!int.TryParse(port, out int portNumber)) portNumber = 4593;
+        if (!int.TryParse(port, out int portNumber)) portNumber = int.Parse(Shard.Port);
 
         var paths = new List<string>
         {
@@ -672,11 +672,11 @@ internal sealed class MainForm : Form
         root["password_enc"] = encryptedPassword;
         root["ip"] = host;
         root["port"] = port;
-        root["encryption"] = 0;
+        root["encryption"] = int.Parse(Shard.Encryption);
         root["autologin"] = true;
         root["saveaccount"] = false;
         root["reconnect"] = false;
-        root["clientversion"] = "7.0.20.0";
+        root["clientversion"] = Shard.ClientVersion;
         root["ultimaonlinedirectory"] = uoPath;
 
         string? dir = Path.GetDirectoryName(path);
