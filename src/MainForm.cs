@@ -270,8 +270,9 @@ internal sealed class MainForm : Form
             string port = login.Port > 0 ? login.Port.ToString() : Shard.Port;
             if (TryLaunch(username, login.Token, host, port, out var cuo, out var error))
             {
-                Hide();
+                // ShowInTaskbar recreates the window handle; set before Hide, Mono keeps it hidden.
                 ShowInTaskbar = false;
+                Hide();
                 // A missing or non-positive lifetime falls back to Shard.TokenSeconds. WatchLoginThenExit
                 // applies the same floor again.
                 int lifetime = login.ExpiresIn > 0 ? login.ExpiresIn : Shard.TokenSeconds;
@@ -730,7 +731,7 @@ internal sealed class MainForm : Form
     {
         // While a client is watched, closing only hides the form. The watch loop's own Close later
         // succeeds because _watching is false by then.
-        if (_watching) { e.Cancel = true; Hide(); ShowInTaskbar = false; return; }
+        if (_watching) { e.Cancel = true; ShowInTaskbar = false; Hide(); return; }
         base.OnFormClosing(e);
     }
 
