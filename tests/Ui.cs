@@ -1,4 +1,7 @@
+using System.Diagnostics;
 using System.Reflection;
+using System.Text.Json;
+using System.Text.RegularExpressions;
 
 [assembly: CollectionBehavior(DisableTestParallelization = true)]
 
@@ -33,7 +36,8 @@ static class Ui
         return ready.Task.Result;
     }
 
-    public static Task Run(Func<Task> body)
+    /// Runs the body on the window's thread; a body that never ends fails after a minute.
+    public static async Task Run(Func<Task> body)
     {
         var done = new TaskCompletionSource<bool>();
         FileName = null;
@@ -43,7 +47,9 @@ static class Ui
             try { await body(); done.SetResult(true); }
             catch (Exception e) { done.SetException(e); }
         }, null);
-        return done.Task;
+        if (await Task.WhenAny(done.Task, Task.Delay(TimeSpan.FromMinutes(1))) != done.Task)
+            throw new TimeoutException("the window's thread did not finish the test");
+        await done.Task;
     }
 
     /// A home of its own, so launcher.json and ClassicUO's profiles land there.
@@ -63,6 +69,50 @@ static class Ui
         Directory.CreateDirectory(dir);
         foreach (string file in files) File.WriteAllText(Path.Combine(dir, file), "");
         return dir;
+    }
+
+    /// A window shown as Program shows it, with a saved client folder.
+    public static MainForm Form(string uo)
+    {
+        string home = NewHome();
+        Directory.CreateDirectory(Path.Combine(home, ".config", "Demigod"));
+        File.WriteAllText(Path.Combine(home, ".config", "Demigod", "launcher.json"),
+            JsonSerializer.Serialize(new Config { UoPath = uo }));
+        var form = new MainForm();
+        form.Show();
+        return form;
+    }
+
+    public static string ClassicUoDir => Path.Combine(AppContext.BaseDirectory, "ClassicUO");
+
+    public static async Task<ApiReply> CreateAccount(string username, string password, string email) =>
+        (await (Task<ApiReply?>)CallStatic("PostApiAsync", Shard.AccountApi,
+            new { action = "create", username, password, email })!)!;
+
+    public static async Task Until(Func<bool> condition, int seconds = 20)
+    {
+        for (var end = DateTime.UtcNow.AddSeconds(seconds); !condition(); await Task.Delay(100))
+            if (DateTime.UtcNow > end) throw new TimeoutException("still waiting");
+    }
+
+    /// The arguments of the running ClassicUO that the launcher started for this account.
+    public static (Process Process, string[] Args) Client(string username)
+    {
+        foreach (var process in Process.GetProcesses())
+        {
+            string[] args;
+            try { args = File.ReadAllText($"/proc/{process.Id}/cmdline").Split('\0'); } catch { continue; }
+            args = args.SkipWhile(a => !a.EndsWith("ClassicUO.exe")).Skip(1).Where(a => a.Length > 0).ToArray();
+            if (args.Contains(username)) return (process, args);
+        }
+        throw new InvalidOperationException("no ClassicUO for " + username);
+    }
+
+    /// Ends the client that the window watches, and waits until the watch has closed the window.
+    public static async Task EndWatch(MainForm form, Process client)
+    {
+        client.Kill();
+        await Until(() => form.IsDisposed);
     }
 
     static string NewDir() => Path.Combine(Path.GetTempPath(), "demigod-" + Guid.NewGuid().ToString("N"));
@@ -91,4 +141,46 @@ static class Ui
 
     public static object? CallStatic(string method, params object?[] args) =>
         typeof(MainForm).GetMethod(method, Any)!.Invoke(null, args);
+}
+
+/// The stand-in shard (stubs/Shard) on free loopback ports, with the launcher's API pointed at it.
+sealed class StandInShard : IDisposable
+{
+    readonly Process _process;
+    readonly List<string> _lines = new();
+    public int GamePort { get; } = FreePort();
+
+    public StandInShard(params string[] options)
+    {
+        int api = FreePort();
+        _process = Process.Start(new ProcessStartInfo(Path.Combine(AppContext.BaseDirectory, "Shard.exe"),
+            $"--api-port {api} --game-port {GamePort} " + string.Join(" ", options))
+            { UseShellExecute = false, RedirectStandardOutput = true })!;
+        _process.OutputDataReceived += (_, e) => { if (e.Data is not null) lock (_lines) _lines.Add(e.Data); };
+        _process.BeginOutputReadLine();
+        Environment.SetEnvironmentVariable("DEMIGOD_API", $"http://127.0.0.1:{api}/api");
+        SpinWait.SpinUntil(() => Has("shard: API at"), 10000);
+    }
+
+    public bool Has(string text) { lock (_lines) return _lines.Any(l => l.StartsWith(text)); }
+
+    /// How many times the launcher made this call.
+    public int Count(string call) { lock (_lines) return _lines.Count(l => l.StartsWith("shard: /api/" + call)); }
+
+    /// The token of the last sign-in.
+    public string Token
+    {
+        get { lock (_lines) return _lines.Select(l => Regex.Match(l, "\"Token\":\"(\\w+)\"")).Last(m => m.Success).Groups[1].Value; }
+    }
+
+    public static int FreePort()
+    {
+        var listener = new System.Net.Sockets.TcpListener(System.Net.IPAddress.Loopback, 0);
+        listener.Start();
+        int port = ((System.Net.IPEndPoint)listener.LocalEndpoint).Port;
+        listener.Stop();
+        return port;
+    }
+
+    public void Dispose() { try { _process.Kill(); } catch { } }
 }
