@@ -27,8 +27,7 @@ public class PlayTests
         await Ui.Until(() => shard.Has("game: Ashen is online"));
 
         Assert.False(form.Visible);
-        string home = Environment.GetEnvironmentVariable("HOME")!;
-        Assert.Contains("\"LastUsername\":\"Ashen\"", File.ReadAllText(Path.Combine(home, ".config", "Demigod", "launcher.json")).Replace(" ", ""));
+        Assert.Equal("Ashen", ((Config)Ui.CallStatic("LoadConfig")!).LastUsername);
         Assert.True(File.Exists(Path.Combine(uo, "Clilocs.txt")));
         string encoded = (string)Ui.CallStatic("EncryptCuoPassword", shard.Token)!;
         var settings = JsonNode.Parse(File.ReadAllText(Path.Combine(Ui.ClassicUoDir, "settings.json")))!;
@@ -88,7 +87,7 @@ public class PlayTests
         Assert.Equal("Wrong account name or password.", await Play(form, "Ashen", "secret2"));
         Assert.Equal(2, shard.Count("launcher-login"));
         Assert.True(form.Visible);
-        Assert.DoesNotContain("Ashen", File.ReadAllText(Path.Combine(Environment.GetEnvironmentVariable("HOME")!, ".config", "Demigod", "launcher.json")));
+        Assert.Null(((Config)Ui.CallStatic("LoadConfig")!).LastUsername);
 
         form.Get<Button>("_createTab").PerformClick();
         Assert.Equal("That account name is taken.", await Play(form, "ashen", "secret1", "other@example.org", "secret1"));

@@ -1,6 +1,5 @@
 using System.Diagnostics;
 using System.Reflection;
-using System.Text.Json;
 using System.Text.RegularExpressions;
 
 [assembly: CollectionBehavior(DisableTestParallelization = true)]
@@ -74,10 +73,8 @@ static class Ui
     /// A window shown as Program shows it, with a saved client folder.
     public static MainForm Form(string uo)
     {
-        string home = NewHome();
-        Directory.CreateDirectory(Path.Combine(home, ".config", "Demigod"));
-        File.WriteAllText(Path.Combine(home, ".config", "Demigod", "launcher.json"),
-            JsonSerializer.Serialize(new Config { UoPath = uo }));
+        NewHome();
+        CallStatic("SaveConfig", new Config { UoPath = uo });
         var form = new MainForm();
         form.Show();
         return form;
